@@ -1,5 +1,3 @@
-using ImageHelp;
-using NewThread;
 using System;
 
 using System.Diagnostics;

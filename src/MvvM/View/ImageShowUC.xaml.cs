@@ -28,7 +28,6 @@ using Point = System.Windows.Point;
 using Brush = System.Windows.Media.Brush;
 using Path = System.IO.Path;
 using System.Windows.Threading;
-using System.Windows.Interactivity;
 using System.Runtime.Remoting.Messaging;
 
 namespace ViewImageKing360.MvvM.View
@@ -459,9 +458,8 @@ namespace ViewImageKing360.MvvM.View
             {
                 if (originalBitmap == null || IsCR2) return;
                 TogLeftScaleY.IsEnabled = false;
-                // The vertical flip reads and writes editableBitmap only. ApplyImageAdjustments
-                // and RotateImage start from originalBitmap, so they see this flip only when both
-                // fields hold the same object.
+                // The vertical flip reads and writes editableBitmap, then points originalBitmap at
+                // it, so ApplyImageAdjustments, RotateImage and FlipHorizontal keep this flip.
                 int width = editableBitmap.PixelWidth;
                 int height = editableBitmap.PixelHeight;
                 int stride = editableBitmap.BackBufferStride;
@@ -487,6 +485,8 @@ namespace ViewImageKing360.MvvM.View
                 // 更新 UI 显示
                 editableBitmap.WritePixels(new Int32Rect(0, 0, width, height), flippedPixels, stride, 0);
                 ImageControl.Source = editableBitmap;
+                // After a vertical flip, both fields refer to the same bitmap.
+                originalBitmap = editableBitmap;
             }
             catch (Exception ex)
             {
