@@ -9,7 +9,7 @@ namespace ViewImageKing360
     /// </summary>
     public static class UserConfigHelperBase
     {
-        private static string UserDataPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AssemblyInfoHelpBase.LocalData, "UserConfig.dat");
+        private static string UserDataPath => Path.Combine(AssemblyInfoHelpBase.LocalApplicationData, AssemblyInfoHelpBase.LocalData, "UserConfig.dat");
 
         /// <summary>
         /// 获取用户数据.
