@@ -277,6 +277,9 @@ namespace ViewImageKing360
                     // without shutting down.
                     info.Verb = "runas";
                     LogHelpBase.LogExceptionLog("不是管理员，尝试使用管理员身份启动", "logmsg_log");
+                    // The mutex is released first, so the elevated copy takes it as the first
+                    // instance instead of quitting as a second one.
+                    ReleaseMutex();
                     Process.Start(info);
                     // Current can be null here, so the call is null-conditional.
                     Application.Current?.Shutdown(); //退出当前桌面进程
@@ -321,7 +324,7 @@ namespace ViewImageKing360
             }
             catch (Exception)
             {
-
+                pipeClient.Dispose();
 
             }
         }

@@ -100,13 +100,25 @@ namespace ViewImageKing360
         /// <summary>
         /// Receives paths from later launches. Each loop creates a fresh single-connection server,
         /// reads one line, then disposes it, so the next instance can connect only after this pass
+        /// ends. When another process already holds the pipe, the failure is logged and the thread
         /// ends.
         /// </summary>
         private void PipeServer()
         {
             while (true)
             {
-                using (var pipeServer = new NamedPipeServerStream("ViewImageKing360360", PipeDirection.In))
+                NamedPipeServerStream server;
+                try
+                {
+                    server = new NamedPipeServerStream("ViewImageKing360360", PipeDirection.In);
+                }
+                catch (Exception ex)
+                {
+                    LogHelpBase.LogException(ex, "error_log");
+                    return;
+                }
+
+                using (var pipeServer = server)
                 {
                     pipeServer.WaitForConnection();
 

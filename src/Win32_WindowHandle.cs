@@ -36,9 +36,10 @@ namespace ViewImageKing360
 
                     win.WindowStartupLocation = WindowStartupLocation.Manual;
                     // Example: owner Top 100 and Height 600 give centre Y 400. A dialog whose
-                    // ActualHeight is 200 gets Top 300.
-                    win.Top = Local_12[0] - win.ActualHeight / 2; //让被创建窗体的Y轴坐标=父窗体中心Y坐标-被创建窗体高的一半
-                    win.Left = Local_12[1] - win.ActualWidth / 2; //让被创建窗体的X轴坐标=父窗体中心X坐标-被创建窗体宽的一半
+                    // Height is 200 gets Top 300. Height and Width are read because the actual
+                    // size is still zero before the dialog is shown.
+                    win.Top = Local_12[0] - win.Height / 2; //让被创建窗体的Y轴坐标=父窗体中心Y坐标-被创建窗体高的一半
+                    win.Left = Local_12[1] - win.Width / 2; //让被创建窗体的X轴坐标=父窗体中心X坐标-被创建窗体宽的一半
                 }
             }
             catch { }

@@ -17,6 +17,7 @@ namespace ViewImageKing360.StaticForm
         public ImageDcSettingWindow(string imagePath)
         {
             this.InitializeComponent();
+            Win32_WindowHandle.CenterWindowToTarget(this);
             this.TbxFolder.Text = AssemblyInfoHelpBase.OutDefaultPath;
             this.TbxFileName.Text = Path.GetFileNameWithoutExtension(imagePath);
         }
@@ -25,11 +26,6 @@ namespace ViewImageKing360.StaticForm
         /// Raised with the full path of the file to write.
         /// </summary>
         public event Action<string> DCChange;
-
-        private void Window_Loaded(object sender, RoutedEventArgs e)
-        {
-            Win32_WindowHandle.CenterWindowToTarget(this);
-        }
 
         private void BtnBrowse_Click(object sender, RoutedEventArgs e)
         {

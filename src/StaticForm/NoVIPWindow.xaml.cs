@@ -14,10 +14,6 @@ namespace ViewImageKing360.StaticForm
         public NoVIPWindow()
         {
             this.InitializeComponent();
-        }
-
-        private void Window_Loaded(object sender, RoutedEventArgs e)
-        {
             Win32_WindowHandle.CenterWindowToTarget(this);
         }
 

@@ -18,6 +18,7 @@ namespace ViewImageKing360.StaticForm
         public OpenVIPWindow(int openType)
         {
             this.InitializeComponent();
+            Win32_WindowHandle.CenterWindowToTarget(this);
             this.OpenType = openType;
         }
 
@@ -25,11 +26,6 @@ namespace ViewImageKing360.StaticForm
         /// Gets the value the caller passed.
         /// </summary>
         public int OpenType { get; }
-
-        private void Window_Loaded(object sender, RoutedEventArgs e)
-        {
-            Win32_WindowHandle.CenterWindowToTarget(this);
-        }
 
         private void BtnOpenVip_Click(object sender, RoutedEventArgs e)
         {

@@ -14,12 +14,8 @@ namespace ViewImageKing360.StaticForm
         public VIPExpiredWindow(string expireDate)
         {
             this.InitializeComponent();
-            this.TbkExpireDate.Text = $"您的会员已于 {expireDate} 到期，续费后可继续不限次数导出和打印。";
-        }
-
-        private void Window_Loaded(object sender, RoutedEventArgs e)
-        {
             Win32_WindowHandle.CenterWindowToTarget(this);
+            this.TbkExpireDate.Text = $"您的会员已于 {expireDate} 到期，续费后可继续不限次数导出和打印。";
         }
 
         private void BtnRenew_Click(object sender, RoutedEventArgs e)

@@ -18,10 +18,6 @@ namespace ViewImageKing360.MvvM.View.Logins
         public LoginWindow()
         {
             this.InitializeComponent();
-        }
-
-        private void Window_Loaded(object sender, RoutedEventArgs e)
-        {
             Win32_WindowHandle.CenterWindowToTarget(this);
         }
 
