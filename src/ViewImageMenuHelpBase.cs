@@ -118,7 +118,8 @@ namespace ViewImageKing360
         }
 
         /// <summary>
-        /// Writes fileType as subKey's default and iconPath under subKey\DefaultIcon.
+        /// Writes fileType as subKey's default and iconPath under subKey\DefaultIcon and
+        /// fileType\DefaultIcon.
         /// </summary>
         public static void CreateCompress360Type(string subKey, string iconPath, string fileType)
         {
@@ -138,7 +139,7 @@ namespace ViewImageKing360
                         }
                     }
                 }
-                using (RegistryKey registryKey3 = Registry.ClassesRoot.CreateSubKey(fileType))
+                using (RegistryKey registryKey3 = Registry.ClassesRoot.CreateSubKey(fileType + "\\DefaultIcon"))
                 {
                     if (registryKey3 != null)
                     {
@@ -407,12 +408,16 @@ namespace ViewImageKing360
                     classKey.SetValue("", "全方位看图王");
 
                     // 设置图标
-                    classKey.CreateSubKey("DefaultIcon")
-                            .SetValue("", Path.Combine(appPath, "app.ico") ?? "");
+                    using (var iconKey = classKey.CreateSubKey("DefaultIcon"))
+                    {
+                        iconKey.SetValue("", Path.Combine(appPath, "app.ico") ?? "");
+                    }
 
                     // 设置打开命令
-                    classKey.CreateSubKey(@"shell\open\command")
-                            .SetValue("", $"\"{Assembly.GetExecutingAssembly().Location}\" -J \"%1\"");
+                    using (var commandKey = classKey.CreateSubKey(@"shell\open\command"))
+                    {
+                        commandKey.SetValue("", $"\"{Assembly.GetExecutingAssembly().Location}\" -J \"%1\"");
+                    }
                 }
             }
             catch

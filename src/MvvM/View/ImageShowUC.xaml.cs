@@ -93,8 +93,8 @@ namespace ViewImageKing360.MvvM.View
                 ImagePath = imagepath;
                 Tbkimagepath.Text = imagepath;
                 // BtnDel_Click detaches the TextChanged handlers that are attached again below, so
-                // they are not added twice. It runs only when originalBitmap is set.
-                if (originalBitmap != null)
+                // they are not added twice. It runs when an image, CR2 files included, was open.
+                if (originalBitmap != null || IsCR2)
                 {
                     BtnDel_Click(null, null);
                 }
@@ -105,7 +105,9 @@ namespace ViewImageKing360.MvvM.View
                 var bitmap = new BitmapImage(new Uri(imagepath, UriKind.RelativeOrAbsolute));
                 if (!IsCR2)
                 {
-                    originalBitmap = new WriteableBitmap(bitmap);
+                    // Converted to Bgra32, because rotation, flips and adjustments read 4 bytes per
+                    // pixel in BGRA order; grey, palette and 24-bit images would not fit.
+                    originalBitmap = new WriteableBitmap(new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0));
                     editableBitmap = new WriteableBitmap(originalBitmap);
 
                     ImageControl.Source = editableBitmap;
@@ -121,7 +123,8 @@ namespace ViewImageKing360.MvvM.View
                 gridImage1.Visibility = Visibility.Collapsed;
                 gridImage2.Visibility = Visibility.Visible;
                 scaleTransform = new ScaleTransform();
-                ImageControl.RenderTransform = scaleTransform;
+                currentScale = 1;
+                ImageControl.LayoutTransform = scaleTransform;
                 if (originalBitmap != null)
                 {
                     // The boxes are filled while their TextChanged handlers are detached, so
@@ -274,9 +277,8 @@ namespace ViewImageKing360.MvvM.View
                     return;
                 // 更新图片的缩放比例
                 scaleTransform.ScaleX = newScale;
-                // A RenderTransform does not affect layout, so the ScrollViewer's scroll range
-                // follows the unscaled image size. The default scale centre (0,0) makes the image
-                // grow from its top-left corner.
+                // The scale is a LayoutTransform, so the ScrollViewer's scroll range follows the
+                // scaled image size and every part of a zoomed image can be scrolled to.
                 scaleTransform.ScaleY = newScale;
                 // 调整图片显示区域，以便鼠标位置始终在视图中
                 AdjustScrollOffset(mousePosition, zoomFactor);
@@ -339,11 +341,11 @@ namespace ViewImageKing360.MvvM.View
                 int rotatedStride = rotatedBitmap.BackBufferStride;
                 byte[] rotatedPixels = new byte[newHeight * rotatedStride];
 
-                // 计算旋转中心
-                double centerX = width / 2.0;
-                double centerY = height / 2.0;
-                double newCenterX = newWidth / 2.0;
-                double newCenterY = newHeight / 2.0;
+                // 计算旋转中心. Pixel indices run from 0 to width - 1, so the centre is (width - 1) / 2.
+                double centerX = (width - 1) / 2.0;
+                double centerY = (height - 1) / 2.0;
+                double newCenterX = (newWidth - 1) / 2.0;
+                double newCenterY = (newHeight - 1) / 2.0;
 
                 for (int y = 0; y < newHeight; y++)
                 {
@@ -458,13 +460,14 @@ namespace ViewImageKing360.MvvM.View
             {
                 if (originalBitmap == null || IsCR2) return;
                 TogLeftScaleY.IsEnabled = false;
-                // The vertical flip reads and writes editableBitmap, then points originalBitmap at
-                // it, so ApplyImageAdjustments, RotateImage and FlipHorizontal keep this flip.
-                int width = editableBitmap.PixelWidth;
-                int height = editableBitmap.PixelHeight;
-                int stride = editableBitmap.BackBufferStride;
+                // The vertical flip reads originalBitmap, as FlipHorizontal does, so slider
+                // adjustments are not applied twice, then points originalBitmap at editableBitmap,
+                // so ApplyImageAdjustments, RotateImage and FlipHorizontal keep this flip.
+                int width = originalBitmap.PixelWidth;
+                int height = originalBitmap.PixelHeight;
+                int stride = originalBitmap.BackBufferStride;
                 byte[] originalPixels = new byte[height * stride];
-                editableBitmap.CopyPixels(originalPixels, stride, 0);
+                originalBitmap.CopyPixels(originalPixels, stride, 0);
                 byte[] flippedPixels = new byte[height * stride];
 
                 for (int y = 0; y < height; y++)
@@ -510,6 +513,7 @@ namespace ViewImageKing360.MvvM.View
         {
             scaleTransform.ScaleX = 1;
             scaleTransform.ScaleY = 1;
+            currentScale = 1;
         }
 
         private void BtnDel_Click(object sender, RoutedEventArgs e)
@@ -674,6 +678,7 @@ namespace ViewImageKing360.MvvM.View
                 int stride = originalBitmap.BackBufferStride;
                 byte[] pixels = new byte[height * stride];
                 originalBitmap.CopyPixels(pixels, stride, 0);
+                var source = originalBitmap;
                 // WriteableBitmap is bound to the UI thread, so its pixels are copied out before
                 // the task starts, and the new bitmap is built back on the dispatcher.
                 Task.Factory.StartNew(() =>
@@ -719,6 +724,9 @@ namespace ViewImageKing360.MvvM.View
                     // Update WriteableBitmap
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
+                        // The result is dropped when the image was closed, replaced or edited
+                        // meanwhile.
+                        if (originalBitmap != source) return;
                         editableBitmap = new WriteableBitmap(width, height, originalBitmap.DpiX, originalBitmap.DpiY, originalBitmap.Format, null);
                         editableBitmap.WritePixels(new Int32Rect(0, 0, width, height), pixels, stride, 0);
                         ImageControl.Source = editableBitmap;
@@ -877,8 +885,8 @@ namespace ViewImageKing360.MvvM.View
         private void ResizeImage(int newWidth, int newHeight)
         {
             if (originalBitmap == null || IsCR2) return;
-            // 1. 克隆原始 WriteableBitmap
-            WriteableBitmap originalClone = new WriteableBitmap(originalBitmap);
+            // 1. 克隆 editableBitmap, so the adjustments and flips shown stay shown
+            WriteableBitmap originalClone = new WriteableBitmap(editableBitmap);
 
             // 3. 更新显示控件的大小
             ImageControl.Width = newWidth;
@@ -906,9 +914,11 @@ namespace ViewImageKing360.MvvM.View
             // The cast truncates. With ratio 2, a height of 201 gives a width of 402.
             int result = (int)(value * aspectRatio);
 
-            // Setting txtbl1 raises Txtbl1_TextChanged, which recomputes txtbl2 from it. With
-            // ratio 2, 402 maps back to 201.
+            // Txtbl1_TextChanged is detached while txtbl1 is set, so it does not recompute txtbl2
+            // and truncate the typed value away.
+            txtbl1.TextChanged -= Txtbl1_TextChanged;
             txtbl1.Text = result.ToString();
+            txtbl1.TextChanged += Txtbl1_TextChanged;
             ResizeImage(result, value);
         }
 
@@ -918,7 +928,9 @@ namespace ViewImageKing360.MvvM.View
             if (value <= 0) return;
             int result = (int)(value / aspectRatio);
 
+            txtbl2.TextChanged -= Txtbl2_TextChanged;
             txtbl2.Text = result.ToString();
+            txtbl2.TextChanged += Txtbl2_TextChanged;
             ResizeImage(value, result);
         }
 
@@ -977,8 +989,8 @@ namespace ViewImageKing360.MvvM.View
         private void ImageDcSetting_DCChange(string obj)
         {
             // The export writes editableBitmap, the bitmap last shown by adjustments, rotation or
-            // flips.
-            SaveWriteableBitmapToFile(editableBitmap, obj);
+            // flips. A CR2 file has none, so the image shown is written.
+            SaveWriteableBitmapToFile(editableBitmap ?? new WriteableBitmap((BitmapSource)ImageControl.Source), obj);
         }
         private void SaveWriteableBitmapToFile(WriteableBitmap bitmap, string filePath)
         {
