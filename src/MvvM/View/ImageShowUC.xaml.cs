@@ -3,32 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
-using System.Windows.Media.Animation;
 using System.IO;
-using ViewImageKing360.StaticForm;
 using System.Windows;
-using System.Windows.Media.Effects;
-using System.Windows.Interop;
-using Microsoft.Win32;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Text.RegularExpressions;
-using System.Windows.Documents.DocumentStructures;
-using System.Drawing.Printing;
-using System.Management.Instrumentation;
-using System.Printing.IndexedProperties;
-using Image = System.Windows.Controls.Image;
-using Rectangle = System.Windows.Shapes.Rectangle;
-using Point = System.Windows.Point;
-using Brush = System.Windows.Media.Brush;
-using Path = System.IO.Path;
 using System.Windows.Threading;
-using System.Runtime.Remoting.Messaging;
 
 namespace ViewImageKing360.MvvM.View
 {
@@ -45,7 +26,6 @@ namespace ViewImageKing360.MvvM.View
         private Point startDragPoint, scrollStartOffset;
         private bool isDragging;
 
-        private double ZoomFactor;
         private double currentScale = 1;
         public List<string> listImageArray = new List<string>();
 
@@ -100,7 +80,7 @@ namespace ViewImageKing360.MvvM.View
                 }
                 // CR2 files are shown as loaded, with no writable copies. Every editing path
                 // returns early when IsCR2 is set or originalBitmap is null.
-                IsCR2 = Path.GetExtension(imagepath).ToString().ToUpper() == ".CR2";
+                IsCR2 = Path.GetExtension(imagepath).ToUpper() == ".CR2";
 
                 var bitmap = new BitmapImage(new Uri(imagepath, UriKind.RelativeOrAbsolute));
                 if (!IsCR2)
@@ -259,10 +239,9 @@ namespace ViewImageKing360.MvvM.View
         private void image_MouseWheel(object sender, MouseWheelEventArgs e)
         {
             // 获取鼠标位置
-            var position = e.GetPosition((IInputElement)ImageControl);
+            var position = e.GetPosition(ImageControl);
             // 计算缩放因子
             double zoomFactor = e.Delta > 0 ? 1.1 : 0.9;
-            ZoomFactor = zoomFactor;
             SetMouseWheel(position, zoomFactor);
         }
         public void SetMouseWheel(Point mousePosition, double zoomFactor)
@@ -603,7 +582,7 @@ namespace ViewImageKing360.MvvM.View
                 {
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        gridImageEdit.Width = 0; ;
+                        gridImageEdit.Width = 0;
                         gridImageEdit.Visibility = Visibility.Collapsed;
                     }));
 
@@ -627,7 +606,7 @@ namespace ViewImageKing360.MvvM.View
                     {
                         // 205 is the panel's open width; the stepped growth only runs from 0 to 25
                         // before this.
-                        gridImageEdit.Width = 205; ;
+                        gridImageEdit.Width = 205;
                     }));
 
                 });
@@ -668,10 +647,10 @@ namespace ViewImageKing360.MvvM.View
                 if (originalBitmap == null || IsCR2) return;
 
                 // Read slider values
-                double brightness = ((Slider)this.FindName("sli1")).Value;
-                double contrast = ((Slider)this.FindName("sli2")).Value;
-                double saturation = ((Slider)this.FindName("sli3")).Value;
-                double hueShift = ((Slider)this.FindName("sli4")).Value;
+                double brightness = sli1.Value;
+                double contrast = sli2.Value;
+                double saturation = sli3.Value;
+                double hueShift = sli4.Value;
 
                 int width = originalBitmap.PixelWidth;
                 int height = originalBitmap.PixelHeight;
@@ -885,14 +864,14 @@ namespace ViewImageKing360.MvvM.View
         private void ResizeImage(int newWidth, int newHeight)
         {
             if (originalBitmap == null || IsCR2) return;
-            // 1. 克隆 editableBitmap, so the adjustments and flips shown stay shown
+            // 克隆 editableBitmap, so the adjustments and flips shown stay shown
             WriteableBitmap originalClone = new WriteableBitmap(editableBitmap);
 
-            // 3. 更新显示控件的大小
+            // 更新显示控件的大小
             ImageControl.Width = newWidth;
             ImageControl.Height = newHeight;
 
-            // 4. 设置更新后的图像到显示控件
+            // 设置更新后的图像到显示控件
             ImageControl.Source = originalClone;
 
         }
