@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -36,25 +35,25 @@ namespace ViewImageKing360
             {
                 using (RegistryKey key = Registry.ClassesRoot)
                 {
-                    using (RegistryKey key2 = key.CreateSubKey(zipname))
+                    using (RegistryKey subKey = key.CreateSubKey(zipname))
                     {
-                        if (key2 == null)
+                        if (subKey == null)
                         {
                             return null;
                         }
-                        string text = (string)key2.GetValue("");
-                        if (string.IsNullOrEmpty(text))
+                        string name = (string)subKey.GetValue("");
+                        if (string.IsNullOrEmpty(name))
                         {
-                            text = zipname;
-                            key2.SetValue("", (object)text);
+                            name = zipname;
+                            subKey.SetValue("", name);
                         }
-                        return text;
+                        return name;
                     }
                 }
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
-                LogHelpBase.LogException(obj, "error_log");
+                LogHelpBase.LogException(ex, "error_log");
                 return null;
             }
         }
@@ -66,7 +65,7 @@ namespace ViewImageKing360
         /// </summary>
         public static void AddContextMenu(string fileType, string appPath, string menuText, string iconName, string commandArgs, string extractWithName = "ViewImageKing360", string appExeName = "ViewImageKing360.exe")
         {
-            string text = appPath + "\\" + iconName;
+            string iconPath = appPath + "\\" + iconName;
             // Example: appPath "C:\App" and commandArgs "-J" give "C:\App\ViewImageKing360.exe" -J
             // "%1" with the quotes kept. Explorer substitutes the file path for %1, and the quotes
             // keep paths with spaces as one argument.
@@ -77,21 +76,21 @@ namespace ViewImageKing360
                 {
                     if (registryKey != null)
                     {
-                        registryKey.SetValue("", (object)menuText);
-                        registryKey.SetValue("Icon", (object)text);
+                        registryKey.SetValue("", menuText);
+                        registryKey.SetValue("Icon", iconPath);
                     }
-                    using (RegistryKey registryKey2 = registryKey.CreateSubKey("command"))
+                    using (RegistryKey commandKey = registryKey.CreateSubKey("command"))
                     {
-                        if (registryKey2 != null)
+                        if (commandKey != null)
                         {
-                            registryKey2.SetValue("", (object)value);
+                            commandKey.SetValue("", value);
                         }
                     }
                 }
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
-                LogHelpBase.LogException(obj, "error_log");
+                LogHelpBase.LogException(ex, "error_log");
             }
         }
 
@@ -111,9 +110,9 @@ namespace ViewImageKing360
                     }
                 }
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
-                LogHelpBase.LogException(obj, "error_log");
+                LogHelpBase.LogException(ex, "error_log");
             }
         }
 
@@ -131,25 +130,25 @@ namespace ViewImageKing360
                     {
                         registryKey.SetValue(null, fileType);
                     }
-                    using (RegistryKey registryKey2 = registryKey.CreateSubKey("DefaultIcon"))
+                    using (RegistryKey iconKey = registryKey.CreateSubKey("DefaultIcon"))
                     {
-                        if (registryKey2 != null)
+                        if (iconKey != null)
                         {
-                            registryKey2.SetValue(null, iconPath);
+                            iconKey.SetValue(null, iconPath);
                         }
                     }
                 }
-                using (RegistryKey registryKey3 = Registry.ClassesRoot.CreateSubKey(fileType + "\\DefaultIcon"))
+                using (RegistryKey fileTypeIconKey = Registry.ClassesRoot.CreateSubKey(fileType + "\\DefaultIcon"))
                 {
-                    if (registryKey3 != null)
+                    if (fileTypeIconKey != null)
                     {
-                        registryKey3.SetValue(null, iconPath);
+                        fileTypeIconKey.SetValue(null, iconPath);
                     }
                 }
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
-                LogHelpBase.LogException(obj, "error_log");
+                LogHelpBase.LogException(ex, "error_log");
             }
         }
 
@@ -164,31 +163,31 @@ namespace ViewImageKing360
                 RegistryKey registryKey = Registry.ClassesRoot.OpenSubKey(fileExtension, writable: true) ?? Registry.ClassesRoot.CreateSubKey(fileExtension);
                 if (registryKey != null)
                 {
-                    string text = registryKey.GetValue(null)?.ToString();
-                    if (string.IsNullOrEmpty(text))
+                    string progId = registryKey.GetValue(null)?.ToString();
+                    if (string.IsNullOrEmpty(progId))
                     {
-                        text = "ViewImageKing360";
-                        registryKey.SetValue(null, text);
+                        progId = "ViewImageKing360";
+                        registryKey.SetValue(null, progId);
                     }
                     // The ProgId name is already read, so the extension key can be released before
                     // the second lookup.
                     registryKey.Close();
-                    RegistryKey registryKey2 = Registry.ClassesRoot.OpenSubKey(text, writable: true) ?? Registry.ClassesRoot.CreateSubKey(text);
-                    if (registryKey2 != null)
+                    RegistryKey progIdKey = Registry.ClassesRoot.OpenSubKey(progId, writable: true) ?? Registry.ClassesRoot.CreateSubKey(progId);
+                    if (progIdKey != null)
                     {
-                        RegistryKey registryKey3 = registryKey2.OpenSubKey("DefaultIcon", writable: true) ?? registryKey2.CreateSubKey("DefaultIcon");
-                        if (registryKey3 != null)
+                        RegistryKey iconKey = progIdKey.OpenSubKey("DefaultIcon", writable: true) ?? progIdKey.CreateSubKey("DefaultIcon");
+                        if (iconKey != null)
                         {
-                            registryKey3.SetValue(null, iconPath);
-                            registryKey3.Close();
+                            iconKey.SetValue(null, iconPath);
+                            iconKey.Close();
                         }
-                        registryKey2.Close();
+                        progIdKey.Close();
                     }
                 }
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
-                LogHelpBase.LogException(obj, "error_log");
+                LogHelpBase.LogException(ex, "error_log");
             }
         }
 
@@ -202,18 +201,18 @@ namespace ViewImageKing360
                     {
                         registryKey.SetValue(null, "打开123");
                     }
-                    using (RegistryKey registryKey2 = registryKey.CreateSubKey("command"))
+                    using (RegistryKey commandKey = registryKey.CreateSubKey("command"))
                     {
-                        if (registryKey2 != null)
+                        if (commandKey != null)
                         {
-                            registryKey2.SetValue(null, command);
+                            commandKey.SetValue(null, command);
                         }
                     }
                 }
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
-                LogHelpBase.LogException(obj, "error_log");
+                LogHelpBase.LogException(ex, "error_log");
             }
         }
 
@@ -228,9 +227,9 @@ namespace ViewImageKing360
                 Registry.SetValue("HKEY_CLASSES_ROOT\\" + fileExtension + "\\DefaultIcon", "", iconPath);
                 Console.WriteLine("成功设置 " + fileExtension + " 文件的图标为 " + iconPath);
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
-                LogHelpBase.LogException(obj, "error_log");
+                LogHelpBase.LogException(ex, "error_log");
             }
         }
 
@@ -250,24 +249,24 @@ namespace ViewImageKing360
                         Console.WriteLine("注册表项写入成功！");
                     }
                 }
-                using (RegistryKey registryKey2 = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts\\" + FileExts + "\\OpenWithList"))
+                using (RegistryKey openWithListKey = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts\\" + FileExts + "\\OpenWithList"))
                 {
-                    if (registryKey2 != null)
+                    if (openWithListKey != null)
                     {
-                        registryKey2.SetValue("a", appExeName);
+                        openWithListKey.SetValue("a", appExeName);
                     }
                 }
-                using (RegistryKey registryKey3 = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts\\" + FileExts + "\\UserChoice"))
+                using (RegistryKey userChoiceKey = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\FileExts\\" + FileExts + "\\UserChoice"))
                 {
-                    if (registryKey3 != null)
+                    if (userChoiceKey != null)
                     {
-                        registryKey3.SetValue("ProgId", fileExtension);
+                        userChoiceKey.SetValue("ProgId", fileExtension);
                     }
                 }
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
-                LogHelpBase.LogException(obj, "error_log");
+                LogHelpBase.LogException(ex, "error_log");
             }
         }
 
@@ -284,33 +283,33 @@ namespace ViewImageKing360
                 using (RegistryKey registryKey = Registry.ClassesRoot)
                 {
                     string[] subKeyNames = registryKey.GetSubKeyNames();
-                    foreach (string text in subKeyNames)
+                    foreach (string subKeyName in subKeyNames)
                     {
-                        if (!text.ToLower().Contains(FileExts))
+                        if (!subKeyName.ToLower().Contains(FileExts))
                         {
                             continue;
                         }
-                        using (RegistryKey registryKey2 = registryKey.CreateSubKey(text))
+                        using (RegistryKey subKey = registryKey.CreateSubKey(subKeyName))
                         {
-                            if (registryKey2 == null)
+                            if (subKey == null)
                             {
                                 continue;
                             }
-                            using (RegistryKey registryKey3 = registryKey2.CreateSubKey("DefaultIcon"))
+                            using (RegistryKey iconKey = subKey.CreateSubKey("DefaultIcon"))
                             {
-                                if (registryKey3 != null)
+                                if (iconKey != null)
                                 {
-                                    registryKey3.SetValue("", iconPath);
-                                    Console.WriteLine("成功修改 " + text + " 的图标！");
+                                    iconKey.SetValue("", iconPath);
+                                    Console.WriteLine("成功修改 " + subKeyName + " 的图标！");
                                 }
                             }
                         }
                     }
                 }
             }
-            catch (Exception obj)
+            catch (Exception ex)
             {
-                LogHelpBase.LogException(obj, "error_log");
+                LogHelpBase.LogException(ex, "error_log");
             }
         }
 
@@ -410,7 +409,7 @@ namespace ViewImageKing360
                     // 设置图标
                     using (var iconKey = classKey.CreateSubKey("DefaultIcon"))
                     {
-                        iconKey.SetValue("", Path.Combine(appPath, "app.ico") ?? "");
+                        iconKey.SetValue("", Path.Combine(appPath, "app.ico"));
                     }
 
                     // 设置打开命令
