@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Interop;
 using System.Windows.Media;
 
 namespace ViewImageKing360
@@ -28,7 +27,7 @@ namespace ViewImageKing360
                         return;
                     }
 
-                    double[] Local_12 = new double[]
+                    double[] ownerCenter = new double[]
                     {
                         MainWindow.Current.Top+MainWindow.Current.Height/2,
                         MainWindow.Current.Left+MainWindow.Current.Width/2
@@ -38,8 +37,8 @@ namespace ViewImageKing360
                     // Example: owner Top 100 and Height 600 give centre Y 400. A dialog whose
                     // Height is 200 gets Top 300. Height and Width are read because the actual
                     // size is still zero before the dialog is shown.
-                    win.Top = Local_12[0] - win.Height / 2; //让被创建窗体的Y轴坐标=父窗体中心Y坐标-被创建窗体高的一半
-                    win.Left = Local_12[1] - win.Width / 2; //让被创建窗体的X轴坐标=父窗体中心X坐标-被创建窗体宽的一半
+                    win.Top = ownerCenter[0] - win.Height / 2; //让被创建窗体的Y轴坐标=父窗体中心Y坐标-被创建窗体高的一半
+                    win.Left = ownerCenter[1] - win.Width / 2; //让被创建窗体的X轴坐标=父窗体中心X坐标-被创建窗体宽的一半
                 }
             }
             catch { }
