@@ -90,7 +90,7 @@ namespace ViewImageKing360
         /// <summary>
         /// UserConfig.
         /// </summary>
-        public static UserConfingModel UserConfig = GetUserInfigText();
+        public static UserConfingModel UserConfig = GetUserConfig();
 
         /// <summary>
         /// Returns an empty string instead of throwing, because an exception here would fail the
@@ -217,7 +217,7 @@ namespace ViewImageKing360
         /// 获取用户信息.
         /// </summary>
         /// <returns>Return UserConfingModel.</returns>
-        public static UserConfingModel GetUserInfigText()
+        public static UserConfingModel GetUserConfig()
         {
             try
             {
@@ -279,7 +279,7 @@ namespace ViewImageKing360
         /// <param name="e">DragEventArgs.</param>
         /// <param name="FileFormat">Config File Format.</param>
         /// <returns>Is Valid.</returns>
-        public static bool IsValidAudoFileFilter(DragEventArgs e, string FileFormat = null)
+        public static bool IsValidFileFilter(DragEventArgs e, string FileFormat = null)
         {
             // Starts true, so an exception while reading the drop data lets the drop through as
             // valid.

@@ -12,7 +12,7 @@ namespace ViewImageKing360.Tests
         {
             // As LoginWindow stores a signed-in user.
             Store(new UserConfingModel { username = "张三", logintype = "1", openid = "abc123", code = AssemblyInfoHelpBase.Devicecode, isreg = 1, expiretime = "2030-01-01 00:00:00" });
-            var signedIn = AssemblyInfoHelpBase.GetUserInfigText();
+            var signedIn = AssemblyInfoHelpBase.GetUserConfig();
             Assert.Equal("张三", signedIn.username);
             Assert.Equal("abc123", signedIn.openid);
             Assert.Equal(1, signedIn.isreg);
@@ -20,7 +20,7 @@ namespace ViewImageKing360.Tests
 
             // As MainWindow.btnOutLogin_Click stores the sign-out.
             Store(new UserConfingModel { username = string.Empty, logintype = signedIn.logintype, openid = string.Empty, code = string.Empty, isreg = 0, expiretime = null });
-            var signedOut = AssemblyInfoHelpBase.GetUserInfigText();
+            var signedOut = AssemblyInfoHelpBase.GetUserConfig();
             Assert.Equal(string.Empty, signedOut.openid);
             Assert.Equal(0, signedOut.isreg);
             Assert.Null(signedOut.expiretime);
@@ -30,7 +30,7 @@ namespace ViewImageKing360.Tests
         public void ARecordThatDoesNotDecryptReadsAsNoUser()
         {
             UserConfigHelperBase.SetUserData(JsonConvert.SerializeObject(new UserConfingModel { openid = "abc123", isreg = 1 }));
-            Assert.Null(AssemblyInfoHelpBase.GetUserInfigText());
+            Assert.Null(AssemblyInfoHelpBase.GetUserConfig());
         }
 
         private static void Store(UserConfingModel user)

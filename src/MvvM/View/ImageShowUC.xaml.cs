@@ -156,7 +156,7 @@ namespace ViewImageKing360.MvvM.View
         {
             try
             {
-                if (!AssemblyInfoHelpBase.IsValidAudoFileFilter(e))
+                if (!AssemblyInfoHelpBase.IsValidFileFilter(e))
                 {
                     e.Effects = System.Windows.DragDropEffects.None;
                 }
@@ -171,7 +171,7 @@ namespace ViewImageKing360.MvvM.View
         {
             try
             {
-                if (AssemblyInfoHelpBase.IsValidAudoFileFilter(e))
+                if (AssemblyInfoHelpBase.IsValidFileFilter(e))
                 {
                     e.Effects = System.Windows.DragDropEffects.Copy;
                 }
@@ -191,7 +191,7 @@ namespace ViewImageKing360.MvvM.View
         {
             try
             {
-                if (AssemblyInfoHelpBase.IsValidAudoFileFilter(e))
+                if (AssemblyInfoHelpBase.IsValidFileFilter(e))
                 {
                     string[] files = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
                     if (files == null || files.Length == 0)
