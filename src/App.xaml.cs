@@ -125,10 +125,10 @@ namespace ViewImageKing360
                         Directory.CreateDirectory(AssemblyInfoHelpBase.MyDocuments);
                     }
                     // 检查文件夹是否存在
-                    if (!Directory.Exists(AssemblyInfoHelpBase.SaveSpeechTempPath))
+                    if (!Directory.Exists(AssemblyInfoHelpBase.TempPath))
                     {
                         // 如果文件夹不存在，则创建文件夹
-                        Directory.CreateDirectory(AssemblyInfoHelpBase.SaveSpeechTempPath);
+                        Directory.CreateDirectory(AssemblyInfoHelpBase.TempPath);
                     }
 
                     if (ViewImageMenuHelpBase.IsFirstRun())
@@ -149,8 +149,8 @@ namespace ViewImageKing360
                         foreach (var extension in extensions)
                         {
                             var ext = extension.Trim('*');
-                            string zipContextMenuName = ViewImageMenuHelpBase.GetZipContextMenuName(ext);
-                            ViewImageMenuHelpBase.SetDefaultIcon(zipContextMenuName, iconPath);
+                            string fileTypeName = ViewImageMenuHelpBase.GetFileTypeName(ext);
+                            ViewImageMenuHelpBase.SetDefaultIcon(fileTypeName, iconPath);
                             ViewImageMenuHelpBase.AddContextMenu(ext, AssemblyInfoHelpBase.BaseDirectory, "全方位看图王打开", "app.ico", "-J", "ViewImageKing360_0", AssemblyInfoHelpBase.AppExeName);
                             ViewImageMenuHelpBase.CreateFileAssociation(ext, $"ViewImageKing360{ext}");
                             // Trim('.') drops the dot, so ".jpg" gives the content type
@@ -161,13 +161,13 @@ namespace ViewImageKing360
                             // itself.
                             ViewImageMenuHelpBase.CreateCompress360Type($"ViewImageKing360{ext}", Path.Combine(AssemblyInfoHelpBase.BaseDirectory, "app.ico"), $"ViewImageKing360{ext.Trim()}");
 
-                            // 创建解压菜单项
+                            // 创建打开菜单项
                             string commandLine = $"\"{Assembly.GetExecutingAssembly().Location}\" -J \"%1\"";
                             // The shell replaces "%1" with the clicked file's path, which arrives
                             // as Args[1] after "-J".
-                            ViewImageMenuHelpBase.CreateExtractContextMenu($"ViewImageKing360{ext}", commandLine);
+                            ViewImageMenuHelpBase.CreateOpenContextMenu($"ViewImageKing360{ext}", commandLine);
                             ViewImageMenuHelpBase.SetFileTypeIcon(ext, iconPath);
-                            ViewImageMenuHelpBase.SetFileTypeIcon(zipContextMenuName, iconPath);
+                            ViewImageMenuHelpBase.SetFileTypeIcon(fileTypeName, iconPath);
                             ViewImageMenuHelpBase.SetCURRENT_USERFileExtsUserChoice(ext, iconPath, $"ViewImageKing360{ext}", AssemblyInfoHelpBase.AppExeName);
                             ViewImageMenuHelpBase.SetCLASSES_ROOTDefaultIcon(ext, iconPath);
                             ViewImageMenuHelpBase.SetImageDefault(ext, "ViewImageKing360", AssemblyInfoHelpBase.BaseDirectory);
@@ -205,11 +205,11 @@ namespace ViewImageKing360
             base.OnExit(e);
             try
             {
-                if (FileHelperBase.DirectoryExists(AssemblyInfoHelpBase.SaveSpeechTempPath))
+                if (FileHelperBase.DirectoryExists(AssemblyInfoHelpBase.TempPath))
                 {
                     // 等待 500 毫秒
                     Thread.Sleep(500);
-                    Directory.Delete(AssemblyInfoHelpBase.SaveSpeechTempPath, true);
+                    Directory.Delete(AssemblyInfoHelpBase.TempPath, true);
                 }
 
                 // Only the copy that created the mutex owns it. Releasing an unowned mutex throws.

@@ -78,9 +78,9 @@ namespace ViewImageKing360
         public static string ConfigurationIniPath = SetConfigurationIniPath();
 
         /// <summary>
-        /// 临时存放语音 Temp.
+        /// 临时文件夹 Temp.
         /// </summary>
-        public static string SaveSpeechTempPath = Path.Combine(MyDocuments, "Temp");
+        public static string TempPath = Path.Combine(MyDocuments, "Temp");
 
         /// <summary>
         /// ConfigurationIni.

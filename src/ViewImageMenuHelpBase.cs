@@ -25,17 +25,17 @@ namespace ViewImageKing360
         public static extern void SHChangeNotify(int wEventId, int uFlags, IntPtr dwItem1, IntPtr dwItem2);
 
         /// <summary>
-        /// Returns the default value of HKCR\zipname, creating the key if it is absent. When that
-        /// value is empty, zipname itself is stored and returned, so repeated calls agree. For
+        /// Returns the default value of HKCR\extension, creating the key if it is absent. When that
+        /// value is empty, the extension itself is stored and returned, so repeated calls agree. For
         /// example, "abc" with no default gets default "abc". Returns null on any failure.
         /// </summary>
-        public static string GetZipContextMenuName(string zipname)
+        public static string GetFileTypeName(string extension)
         {
             try
             {
                 using (RegistryKey key = Registry.ClassesRoot)
                 {
-                    using (RegistryKey subKey = key.CreateSubKey(zipname))
+                    using (RegistryKey subKey = key.CreateSubKey(extension))
                     {
                         if (subKey == null)
                         {
@@ -44,7 +44,7 @@ namespace ViewImageKing360
                         string name = (string)subKey.GetValue("");
                         if (string.IsNullOrEmpty(name))
                         {
-                            name = zipname;
+                            name = extension;
                             subKey.SetValue("", name);
                         }
                         return name;
@@ -191,7 +191,7 @@ namespace ViewImageKing360
             }
         }
 
-        public static void CreateExtractContextMenu(string subKey, string command)
+        public static void CreateOpenContextMenu(string subKey, string command)
         {
             try
             {

@@ -20,7 +20,7 @@ namespace ViewImageKing360.Tests
             Registry.ClassesRoot.DeleteSubKeyTree(ext, false);
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\ViewImageKing360", false);
             ViewImageMenuHelpBase.AddContextMenu(ext, AssemblyInfoHelpBase.BaseDirectory, "全方位看图王打开", "app.ico", "-J", "ViewImageKing360_0", AssemblyInfoHelpBase.AppExeName);
-            ViewImageMenuHelpBase.CreateExtractContextMenu($"ViewImageKing360{ext}", openCommand);
+            ViewImageMenuHelpBase.CreateOpenContextMenu($"ViewImageKing360{ext}", openCommand);
             ViewImageMenuHelpBase.SetImageDefault(ext, "ViewImageKing360", AssemblyInfoHelpBase.BaseDirectory);
 
             string contextCommand = $"\"{AssemblyInfoHelpBase.BaseDirectory}\\ViewImageKing360.exe\" -J \"%1\"";
