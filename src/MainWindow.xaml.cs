@@ -46,7 +46,6 @@ namespace ViewImageKing360
         {
             this.InitializeComponent();
             Current = this;
-            //// ===================================================================
             this.pipeServerThread = new Thread(this.PipeServer)
             {
                 IsBackground = true,
@@ -236,16 +235,16 @@ namespace ViewImageKing360
                     {
                         //// 打开免费次数用完
                         this.MaskinVis.Visibility = Visibility.Visible;
-                        var newOpenVIPWindow = new NoVIPWindow();
+                        var noVIPWindow = new NoVIPWindow();
                         try
                         {
-                            newOpenVIPWindow.Owner = Application.Current.MainWindow;
+                            noVIPWindow.Owner = Application.Current.MainWindow;
                         }
                         catch
                         {
                         }
 
-                        var OpenResult = newOpenVIPWindow.ShowDialog();
+                        var OpenResult = noVIPWindow.ShowDialog();
 
                         // The mask is hidden only on an explicit false result. True or null leaves
                         // the window masked.
@@ -316,7 +315,7 @@ namespace ViewImageKing360
         }
 
         /// <summary>
-        /// 1.关闭.
+        /// 关闭.
         /// </summary>
         /// <param name="sender">sender.</param>
         /// <param name="e">RoutedEventArgs.</param>
@@ -337,7 +336,7 @@ namespace ViewImageKing360
         }
 
         /// <summary>
-        /// 1.最小化.
+        /// 最小化.
         /// </summary>
         /// <param name="sender">sender.</param>
         /// <param name="e">RoutedEventArgs.</param>
@@ -353,7 +352,7 @@ namespace ViewImageKing360
         }
 
         /// <summary>
-        /// 1.全屏.
+        /// 全屏.
         /// </summary>
         /// <param name="sender">sender.</param>
         /// <param name="e">RoutedEventArgs.</param>
@@ -385,28 +384,28 @@ namespace ViewImageKing360
                 if (!string.IsNullOrWhiteSpace(SettingsDefaultHelpBase.OpenVipGuid))
                 {
                     this.MaskinVis.Visibility = Visibility.Visible;
-                    var newOpenVIPWindow = new LoginWindow
+                    var loginWindow = new LoginWindow
                     {
                         Owner = Application.Current?.MainWindow,
                     };
 
-                    newOpenVIPWindow.ShowDialog();
+                    loginWindow.ShowDialog();
                     this.SetLoginUIViewItem();
                     this.MaskinVis.Visibility = Visibility.Hidden;
                 }
                 else if (AssemblyInfoHelpBase.UserConfig == null || string.IsNullOrWhiteSpace(AssemblyInfoHelpBase.UserConfig.openid))
                 {
                     this.MaskinVis.Visibility = Visibility.Visible;
-                    var newOpenVIPWindow = new LoginWindow();
+                    var loginWindow = new LoginWindow();
                     try
                     {
-                        newOpenVIPWindow.Owner = Application.Current?.MainWindow;
+                        loginWindow.Owner = Application.Current?.MainWindow;
                     }
                     catch
                     {
                     }
 
-                    newOpenVIPWindow.ShowDialog();
+                    loginWindow.ShowDialog();
 
                     this.SetLoginUIViewItem();
                     this.MaskinVis.Visibility = Visibility.Hidden;
@@ -597,8 +596,8 @@ namespace ViewImageKing360
                     {
                         this.IsVIPExpired = true;
                         this.MaskinVis.Visibility = Visibility.Visible;
-                        var newOpenVIPWindow = new VIPExpiredWindow(ExpireDate);
-                        if (newOpenVIPWindow.ShowDialog() == true)
+                        var vipExpiredWindow = new VIPExpiredWindow(ExpireDate);
+                        if (vipExpiredWindow.ShowDialog() == true)
                         {
                             var openVIPWindow = new OpenVIPWindow(0);
                             // The mask is cleared when the purchase window closes, whatever the
