@@ -865,14 +865,14 @@ namespace ViewImageKing360.MvvM.View
         {
             if (originalBitmap == null || IsCR2) return;
             // 克隆 editableBitmap, so the adjustments and flips shown stay shown
-            WriteableBitmap originalClone = new WriteableBitmap(editableBitmap);
+            WriteableBitmap editableClone = new WriteableBitmap(editableBitmap);
 
             // 更新显示控件的大小
             ImageControl.Width = newWidth;
             ImageControl.Height = newHeight;
 
             // 设置更新后的图像到显示控件
-            ImageControl.Source = originalClone;
+            ImageControl.Source = editableClone;
 
         }
         private void txtHeight_TextChanged(object sender, TextChangedEventArgs e)
